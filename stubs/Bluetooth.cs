@@ -113,8 +113,9 @@ namespace Windows.Devices.Bluetooth
 
         internal static List<DeviceRecord> All()
         {
-            if (StubFile.Lines("STUB_BLUETOOTH", "denied").Length > 0) throw new UnauthorizedAccessException("Access is denied.");
-            return StubFile.Lines("STUB_BLUETOOTH", "classic").Concat(StubFile.Lines("STUB_BLUETOOTH", "le"))
+            string[][] lines = StubFile.Lines("STUB_BLUETOOTH", "denied", "classic", "le");
+            if (lines.Any(f => f[0] == "denied")) throw new UnauthorizedAccessException("Access is denied.");
+            return lines
                 .Select(f => new DeviceRecord
                 {
                     Kind = f[0], Address = Convert.ToUInt64(f[1], 16), Paired = f[2] == "1", Connected = f[3] == "1",
@@ -164,7 +165,6 @@ namespace Windows.Devices.Enumeration
     public sealed class DeviceInformationUpdate
     {
         public string Id { get; internal set; }
-        public IReadOnlyDictionary<string, object> Properties { get; internal set; }
     }
 
     public sealed class DeviceInformation
@@ -190,9 +190,9 @@ namespace Windows.Devices.Enumeration
         public DeviceInformationPairing Pairing { get; private set; }
         public IReadOnlyDictionary<string, object> Properties { get { return properties; } }
 
+        /// <summary>The stand-in's watcher raises no Updated, so there is never an update to apply.</summary>
         public void Update(DeviceInformationUpdate updateInfo)
         {
-            foreach (var property in updateInfo.Properties) properties[property.Key] = property.Value;
         }
 
         public static DeviceWatcher CreateWatcher(string aqsFilter, IEnumerable<string> additionalProperties, DeviceInformationKind kind)

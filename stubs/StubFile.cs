@@ -12,14 +12,14 @@ namespace Windows
 {
     internal static class StubFile
     {
-        /// <summary>The fields of each line whose first field is kind.</summary>
-        internal static string[][] Lines(string variable, string kind)
+        /// <summary>The fields of each line whose first field is one of kinds, in file order.</summary>
+        internal static string[][] Lines(string variable, params string[] kinds)
         {
             string file = Environment.GetEnvironmentVariable(variable);
             if (string.IsNullOrEmpty(file) || !File.Exists(file)) return new string[0][];
             return File.ReadAllLines(file)
                 .Select(line => line.Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries))
-                .Where(fields => fields.Length > 0 && fields[0] == kind)
+                .Where(fields => fields.Length > 0 && kinds.Contains(fields[0]))
                 .ToArray();
         }
 

@@ -15,12 +15,15 @@ static int pad_line(const char *api, int n, struct pad *pad)
     const char *path = getenv("STUB_PADS");
     FILE *file = path ? fopen(path, "r") : NULL;
     char line[512], kind[32], pressed[32];
+    struct pad read;
     int found = 0;
     if (!file) return 0;
+    /* Each line is read into its own pad, so that pad is left as it was when no line matches. */
     while (fgets(line, sizeof line, file))
-        if (sscanf(line, "%31s %127s %d %31s %d %d %d", kind, pad->name, &pad->buttons, pressed,
-                   &pad->hat, &pad->lt, &pad->rt) == 7 && strcmp(kind, api) == 0 && n-- == 0) {
-            pad->pressed = strtoul(pressed, NULL, 0);
+        if (sscanf(line, "%31s %127s %d %31s %d %d %d", kind, read.name, &read.buttons, pressed,
+                   &read.hat, &read.lt, &read.rt) == 7 && strcmp(kind, api) == 0 && n-- == 0) {
+            read.pressed = strtoul(pressed, NULL, 0);
+            *pad = read;
             found = 1;
             break;
         }
