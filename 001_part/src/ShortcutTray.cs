@@ -82,7 +82,7 @@ internal sealed class ShortcutTray : NativeWindow, IDisposable {
 			}
 		}
 		string key = parts[parts.Length - 1].ToUpperInvariant();
-		uint code = (uint)(key.Length == 1 ? (Keys)key[0] : (Keys)Enum.Parse(typeof(Keys), key));
+		uint code = (uint)(key.Length == 1 ? (Keys)key[0] : (Keys)Enum.Parse(typeof(Keys), key, true));
 		if (!RegisterHotKey(Handle, id, modifiers, code))
 			throw new InvalidOperationException("Keyboard shortcut in use.");
 	}
@@ -213,8 +213,9 @@ internal sealed class ShortcutTray : NativeWindow, IDisposable {
 			}
 			if (args[0] != "run") return 2;
 			using (var running = new Mutex(false, name)) {
-				// Another instance already owns this file's mutex.
-				if (!running.WaitOne(0)) return 0;
+				// Another instance already owns this file's mutex. A mutex abandoned by a killed
+				// tray is still acquired, so this tray starts.
+				try { if (!running.WaitOne(0)) return 0; } catch (AbandonedMutexException) {}
 				try {
 					var settings = new JavaScriptSerializer().Deserialize<Settings>(File.ReadAllText(file));
 					// Settings that bind nothing exit without showing a tray.
