@@ -53,7 +53,7 @@ internal static class SteamRecovery {
 			box.Controls.Add(new Label { Text = message, Dock = DockStyle.Fill, Padding = new Padding(14, 0, 12, 0),
 				TextAlign = ContentAlignment.MiddleLeft, Font = SystemFonts.MessageBoxFont });
 			timer.Interval = 2200;
-			timer.Tick += (object param0, EventArgs param1) => {
+			timer.Tick += (sender, e) => {
 				box.Close();
 			};
 			timer.Start();

@@ -88,8 +88,8 @@ internal static class WindowsGaming {
 	/// on the poll where now reaches 3000, then stays silent until the match is released.
 	/// </summary>
 	internal sealed class ButtonHold {
-		private readonly long[] since = new long[36];
-		private readonly bool[] armed = new bool[36];
+		private readonly long[] since = new long[Slots];
+		private readonly bool[] armed = new bool[Slots];
 		public bool Poll(uint slot, bool connected, bool down,
 			long now, int duration) {
 			if (!connected || !down) {
@@ -133,8 +133,8 @@ internal static class WindowsGaming {
 					if ((hat & 1) != 0) joystick |= 1L << (32 + (hat / 2 + 1) % 4);
 				}
 				result = 0;
-				return joystick << 18;
-			} catch (System.Runtime.InteropServices.COMException) { return 0; }
+				return joystick << JoystickShift;
+			} catch (COMException) { return 0; }
 		}
 		PadState pad;
 		// Tries the ordinal-only export first and falls back to XInputGetState when the DLL lacks
@@ -148,7 +148,7 @@ internal static class WindowsGaming {
 	internal const int Slots = 36;
 	private const int Supported = 260095;
 	private const int JoystickShift = 18;
-	private const long SdlFlag = 1L << 58;
+	private const long SdlFlag = SdlControllers.BindingTag;
 
 	/// <summary>
 	/// Waits up to 12 s and locks onto the first slot pressed after that slot was seen idle. It
